@@ -308,14 +308,9 @@ namespace Examples.CAMLFilter
                     }
                     else
                     {
-                        // Only space, ?, & and = are escaped here. Other characters, including %
-                        // and #, go into the address unchanged.
-                        tokens.Add(String.Format("{0}={1}", control.Filter.Value,
-                            value
-                                .Replace(" ", "%20")
-                                .Replace("?", "%3F")
-                                .Replace("&", "%26")
-                                .Replace("=", "%3D")));
+                        // The value is escaped whole, so characters such as %, # and + arrive
+                        // unchanged.
+                        tokens.Add(String.Format("{0}={1}", control.Filter.Value, Uri.EscapeDataString(value)));
                     }
                 }
             }

@@ -19,6 +19,50 @@ namespace Examples.CAMLFilter
         public Locale Locale;
         public int Id;
 
+        public FieldControl(Filter filter, SPField field, Locale locale, int textWidth, int id)
+        {
+            this.Filter = filter;
+            this.Field = field;
+            this.Locale = locale;
+            this.Id = id;
+            this.ToolTip = field.Description;
+            // The input follows the field's base type; Between and NotBetween take a pair of values.
+            bool between = filter.Condition == Condition.Between || filter.Condition == Condition.NotBetween;
+            string type = CustomFieldTypes.SupportedTypes.ContainsKey(filter.FieldType) ? (string)CustomFieldTypes.SupportedTypes[filter.FieldType] : filter.FieldType;
+            switch (type)
+            {
+                case "Number":
+                case "Currency":
+                case "Integer":
+                case "Counter":
+                    this.Input = between ? new NumberBetweenInputControl() : (BaseInputControl)new NumberInputControl();
+                    break;
+                case "DateTime":
+                    this.Input = between ? new DateBetweenInputControl() : (BaseInputControl)new DateInputControl();
+                    break;
+                case "Boolean":
+                    this.Input = new BooleanInputControl();
+                    break;
+                case "Choice":
+                case "MultiChoice":
+                    this.Input = new ChoiceInputControl();
+                    break;
+                case "Lookup":
+                case "LookupMulti":
+                    this.Input = new LookupInputControl();
+                    break;
+                case "User":
+                case "UserMulti":
+                    this.Input = new PeopleInputControl();
+                    break;
+                default:
+                    this.Input = between ? new TextBetweenInputControl() : (BaseInputControl)new TextInputControl();
+                    break;
+            }
+            this.Input.FieldControl = this;
+            this.Input.TextBoxWidth = textWidth;
+        }
+
         public string Title
         {
             get

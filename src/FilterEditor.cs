@@ -653,7 +653,7 @@ var VSHints = {{
 }};",
                     (Int32)ValueSource.Constant, JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEVSHintConstant", "Examples.CAMLFilter", locale)),
                     (Int32)ValueSource.Request, JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEVSHintRequest", "Examples.CAMLFilter", locale)),
-                    (Int32)ValueSource.Url, JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEVSHintURL", "Examples.CAMLFilter", locale)),
+                    (Int32)ValueSource.URL, JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEVSHintURL", "Examples.CAMLFilter", locale)),
                     (Int32)ValueSource.Form, JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEVSHintForm", "Examples.CAMLFilter", locale)),
                     (Int32)ValueSource.Cookie, JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEVSHintCookie", "Examples.CAMLFilter", locale)));
 

@@ -159,10 +159,9 @@ namespace Examples.CAMLFilter
         #region Private properties/methods
 
         /// <summary>
-        /// "{0}" here is never filled in by String.Format, so inside the character class it just
-        /// adds the characters "{", "0" and "}" to the allowed set.
+        /// Digits, the decimal point and signs; each box holds one number, so no delimiter.
         /// </summary>
-        private static Regex validNumber = new Regex("^([\\d{0}\\.\\-\\+])*$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static Regex validNumber = new Regex("^([\\d\\.\\-\\+])*$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         #endregion
 
         #region Validation
@@ -251,10 +250,17 @@ namespace Examples.CAMLFilter
     }
 
     /// <summary>
-    /// The choice options are not added here, so only the blank entry from the base class exists
-    /// unless items are added elsewhere.
+    /// Lists the field's choices after the blank entry from the base class.
     /// </summary>
-    internal class ChoiceInputControl : DropDownInputControl { }
+    internal class ChoiceInputControl : DropDownInputControl
+    {
+        protected override void addInputControls(TableCell cell)
+        {
+            base.addInputControls(cell);
+            foreach (string choice in ((SPFieldMultiChoice)FieldControl.Field).Choices)
+                iList.Items.Add(new ListItem(choice, choice));
+        }
+    }
 
     internal class DateInputControl : BaseInputControl
     {
