@@ -88,15 +88,28 @@ namespace Examples.CAMLFilter.Tests
             return editor;
         }
 
-        /// <summary>Processes the page for a GET with the query, or a postback of the fields.</summary>
+        /// <summary>
+        /// Processes the page for a GET with the query, or a postback of the fields; a page takes
+        /// a GET with view state in its address as a postback.
+        /// </summary>
         public static string Run(TestPage page, string query = "", NameValueCollection post = null)
         {
             StringWriter writer = new StringWriter();
-            HttpContext context = new HttpContext(new HttpRequest("test.aspx", "http://localhost/test.aspx", query), new HttpResponse(writer));
-            HttpContext.Current = context;
-            page.Posted = post;
-            page.ProcessRequest(context);
+            if (post != null)
+            {
+                foreach (string name in post) query += (query.Length > 0 ? "&" : "") + HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(post[name]);
+            }
+            Request(query, writer);
+            page.ProcessRequest(HttpContext.Current);
             return writer.ToString();
+        }
+
+        /// <summary>A GET request with the query, made the current one.</summary>
+        public static HttpRequest Request(string query, TextWriter writer = null)
+        {
+            HttpRequest request = new HttpRequest("test.aspx", "http://localhost/test.aspx", query);
+            HttpContext.Current = new HttpContext(request, new HttpResponse(writer ?? new StringWriter()));
+            return request;
         }
 
         /// <summary>The fields of a postback of the rendered page: its view state and the given values.</summary>
@@ -113,17 +126,11 @@ namespace Examples.CAMLFilter.Tests
     public class TestPage : Page
     {
         private readonly Action<HtmlForm> build;
-        public NameValueCollection Posted;
 
         public TestPage(Action<HtmlForm> build)
         {
             this.build = build;
             EnableEventValidation = false;
-        }
-
-        protected override NameValueCollection DeterminePostBackMode()
-        {
-            return Posted;
         }
 
         protected override void OnInit(EventArgs e)
