@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint.WebPartPages;
+using Examples.CAMLFilter.Example;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,8 +18,8 @@ namespace Examples.CAMLFilter.Tests
         /// <summary>The host's page: a list view of Orders connected to a CAMLFilter.</summary>
         private static string Render(CAMLFilter filter, string query)
         {
-            Host.BuildSite();
-            DataFormWebPart view = new DataFormWebPart { ID = "view", ListId = Host.Orders.ID };
+            DemoSite.Build();
+            DataFormWebPart view = new DataFormWebPart { ID = "view", ListId = DemoSite.Orders.ID };
             filter.ID = "filter";
             filter.ListViewConsumer(view);
             return Host.Run(new TestPage(form =>

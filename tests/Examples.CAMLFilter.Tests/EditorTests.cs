@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint.WebPartPages;
+using Examples.CAMLFilter.Example;
 using Xunit;
 
 namespace Examples.CAMLFilter.Tests
@@ -14,10 +15,10 @@ namespace Examples.CAMLFilter.Tests
         /// <summary>A new page for a request: the connected filter and view, and the filter's tool pane open.</summary>
         private static TestPage ToolPane(CAMLFilter filter, out EditorPart editor)
         {
-            DataFormWebPart view = new DataFormWebPart { ID = "view", ListId = Host.Orders.ID };
+            DataFormWebPart view = new DataFormWebPart { ID = "view", ListId = DemoSite.Orders.ID };
             filter.ID = "filter";
             filter.ListViewConsumer(view);
-            EditorPart part = editor = Host.OpenEditor(filter);
+            EditorPart part = editor = WebPartHost.OpenEditors(filter)[0];
             TestPage page = new TestPage(form =>
             {
                 Host.AddParts(form, filter, view);
@@ -37,7 +38,7 @@ namespace Examples.CAMLFilter.Tests
         [Fact]
         public void AFilterAddedInTheToolPaneIsAppliedToThePart()
         {
-            Host.BuildSite();
+            DemoSite.Build();
             CAMLFilter filter = new CAMLFilter();
             EditorPart editor;
             string html = Host.Run(ToolPane(filter, out editor));
@@ -49,13 +50,13 @@ namespace Examples.CAMLFilter.Tests
             Assert.True(filter.Filters[0].IsActive);
             Assert.True(filter.ShowDebug);
             Assert.False(filter.UseOrConnections);
-            Assert.Equal(Host.Orders.ID, filter.ListId);
+            Assert.Equal(DemoSite.Orders.ID, filter.ListId);
         }
 
         [Fact]
         public void AFilterWithoutValueIsRefused()
         {
-            Host.BuildSite();
+            DemoSite.Build();
             CAMLFilter filter = new CAMLFilter();
             EditorPart editor;
             string html = Host.Run(ToolPane(filter, out editor), "", NewFilter(Host.Run(ToolPane(filter, out editor)), ""));
@@ -67,7 +68,7 @@ namespace Examples.CAMLFilter.Tests
         public void TheFormEditorSyncsAndAppliesTheFormSettings()
         {
             CAMLFilterForm form = new CAMLFilterForm { ID = "form", FormColumns = 3, TextWidth = 200, Method = ValueSource.Form, UseCookies = true };
-            EditorPart editor = Host.OpenEditor(form);
+            EditorPart editor = WebPartHost.OpenEditors(form)[0];
             TestPage page = new TestPage(f => f.Controls.Add(editor));
             page.Load += delegate { editor.SyncChanges(); };
             string html = Host.Run(page);
@@ -75,7 +76,7 @@ namespace Examples.CAMLFilter.Tests
             Assert.Contains("value=\"200\"", html);
             Assert.Contains("<option selected=\"selected\" value=\"4\">", html);
             string prefix = "form_FormEditor$";
-            editor = Host.OpenEditor(form);
+            editor = WebPartHost.OpenEditors(form)[0];
             Host.Run(new TestPage(f => f.Controls.Add(editor)), "", Host.PostBack(html, prefix + "tbFormColumns", "2", prefix + "tbTextWidth", "x", prefix + "ddlMethod", "3",
                 prefix + "cbShowConditions", "on"));
             editor.ApplyChanges();

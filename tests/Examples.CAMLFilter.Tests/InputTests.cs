@@ -1,4 +1,5 @@
 using System;
+using Examples.CAMLFilter.Example;
 using Xunit;
 
 namespace Examples.CAMLFilter.Tests
@@ -13,7 +14,7 @@ namespace Examples.CAMLFilter.Tests
 
         private static FieldControl Build(Filter filter)
         {
-            return new FieldControl(filter, Host.Orders.Fields.GetFieldByInternalName(filter.FieldName), new Locale(), 150, 0);
+            return new FieldControl(filter, DemoSite.Orders.Fields.GetFieldByInternalName(filter.FieldName), new Locale(), 150, 0);
         }
 
         /// <summary>Whether the validators passed the last postback, as a search button would check.</summary>
@@ -37,7 +38,7 @@ namespace Examples.CAMLFilter.Tests
         /// <summary>The filter's input after a first request and a postback of the given fields.</summary>
         private static FieldControl Post(Filter filter, params string[] namesAndValues)
         {
-            Host.BuildSite();
+            DemoSite.Build();
             string html = Render(Build(filter));
             FieldControl control = Build(filter);
             Render(control, "", Host.PostBack(html, namesAndValues));
@@ -53,7 +54,7 @@ namespace Examples.CAMLFilter.Tests
         [Fact]
         public void EachFieldTypeAndConditionGetsItsInput()
         {
-            Host.BuildSite();
+            DemoSite.Build();
             Assert.IsType<TextInputControl>(Build(Make("Title", "Text")).Input);
             Assert.IsType<TextBetweenInputControl>(Build(Make("Title", "Text", Condition.Between)).Input);
             Assert.IsType<NumberInputControl>(Build(Make("Amount", "Number")).Input);
@@ -82,7 +83,7 @@ namespace Examples.CAMLFilter.Tests
         [Fact]
         public void TheChoiceInputListsTheFieldsChoices()
         {
-            Host.BuildSite();
+            DemoSite.Build();
             Assert.Contains("<option value=\"Active\">Active</option>", Render(Build(Make("Status", "Choice"))));
             Assert.Equal("Closed", Post(Make("Status", "Choice"), "ddic0_k", "Closed").Input.Value);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.Web;
 using Microsoft.SharePoint.WebControls;
+using Examples.CAMLFilter.Example;
 using Xunit;
 
 namespace Examples.CAMLFilter.Tests
@@ -11,8 +12,8 @@ namespace Examples.CAMLFilter.Tests
         /// <summary>A picker over the Clients' titles, as the lookup input sets it up.</summary>
         private static ListItemPicker Picker()
         {
-            Host.BuildSite();
-            return new ListItemPicker { PickerData = new ListItemPickerData(Host.Web.ID, Host.Clients.ID, "Title", false, 1033) };
+            DemoSite.Build();
+            return new ListItemPicker { PickerData = new ListItemPickerData(DemoSite.Web.ID, DemoSite.Clients.ID, "Title", false, 1033) };
         }
 
         private static PickerEntity Typed(ListItemPicker picker, string text)
@@ -24,8 +25,8 @@ namespace Examples.CAMLFilter.Tests
         public void PickerDataSurvivesTheCustomProperty()
         {
             ListItemPicker picker = new ListItemPicker { CustomProperty = Picker().CustomProperty };
-            Assert.Equal(Host.Web.ID, picker.PickerData.WebID);
-            Assert.Equal(Host.Clients.ID, picker.PickerData.ListID);
+            Assert.Equal(DemoSite.Web.ID, picker.PickerData.WebID);
+            Assert.Equal(DemoSite.Clients.ID, picker.PickerData.ListID);
             Assert.Equal("Title", picker.PickerData.FieldName);
             Assert.False(picker.PickerData.IsMulti);
             Assert.Equal(1033u, picker.PickerData.Locale);

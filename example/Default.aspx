@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Examples.CAMLFilter.Example.DemoPage" %>
