@@ -71,10 +71,13 @@ namespace Examples.CAMLFilter
                 {
                     foreach (Filter f in Filters)
                     {
-                        if (!f.IsActive) continue;
-                        f.ResolveFilterValue(Page.Request, Page.IsPostBack, ViewState);
-                        string query = f.Query();
-                        if (query != null) queries.Add(query);
+                        // An inactive filter is not resolved, and its info says so.
+                        if (f.IsActive)
+                        {
+                            f.ResolveFilterValue(Page.Request, Page.IsPostBack, ViewState);
+                            string query = f.Query();
+                            if (query != null) queries.Add(query);
+                        }
                         if (ShowInfo) sb.Append(SPEncode.HtmlEncode(f.Info()) + "<br/>");
                     }
                 }

@@ -64,7 +64,9 @@ namespace Examples.CAMLFilter.Tests
         [Fact]
         public void InfoAndDebugShowTheFiltersAndTheQueryEncoded()
         {
-            string html = Render(new CAMLFilter { Filters = new List<Filter> { StatusFrom("status") }, ShowInfo = true, ShowDebug = true }, "status=Active");
+            Filter inactive = new Filter("Title", "Text", Condition.Eq, "Pens", ValueSource.Constant, false, null, false, false, false, false, null);
+            string html = Render(new CAMLFilter { Filters = new List<Filter> { StatusFrom("status"), inactive }, ShowInfo = true, ShowDebug = true }, "status=Active");
+            Assert.Contains("&#39;Title&#39; Eq &lt;UNRESOLVED&gt; (Constant)<br/>", html);
             Assert.Contains("&#39;Status&#39; Eq &#39;Active&#39; (Request:status)<br/>", html);
             Assert.Contains("&lt;Eq&gt;&lt;FieldRef Name=&#39;Status&#39;/&gt;&lt;Value Type=&#39;Choice&#39;&gt;Active&lt;/Value&gt;&lt;/Eq&gt;<br/>", html);
         }
