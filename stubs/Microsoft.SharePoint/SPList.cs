@@ -173,16 +173,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public SPList this[string title]
-        {
-            get
-            {
-                SPList list = lists.Find(l => l.Title == title);
-                if (list == null) throw new SPException("List does not exist: " + title);
-                return list;
-            }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return lists.GetEnumerator();

@@ -90,7 +90,6 @@ namespace Microsoft.SharePoint
         {
             CalendarType = (short)SPCalendarType.Gregorian;
             TimeZone = new SPTimeZone();
-            FirstWeekOfYear = 0;
         }
 
         public short CalendarType { get; set; }
@@ -107,7 +106,6 @@ namespace Microsoft.SharePoint
 
     public enum SPCalendarType
     {
-        None = 0,
         Gregorian = 1
     }
 
@@ -134,11 +132,6 @@ namespace Microsoft.SharePoint
             SPUser user = users.Find(u => u.ID == id);
             if (user == null) throw new SPException("User cannot be found: " + id);
             return user;
-        }
-
-        public int Count
-        {
-            get { return users.Count; }
         }
 
         public IEnumerator GetEnumerator()

@@ -15,6 +15,9 @@ namespace Examples.CAMLFilter.Tests
             return new Filter("Status", "Choice", Condition.Eq, key, ValueSource.Request, false, null, false, false, false, true, null);
         }
 
+        /// <summary>Would keep only Pens, were it active.</summary>
+        private static readonly Filter inactive = new Filter("Title", "Text", Condition.Eq, "Pens", ValueSource.Constant, false, null, false, false, false, false, null);
+
         /// <summary>The host's page: a list view of Orders connected to a CAMLFilter.</summary>
         private static string Render(CAMLFilter filter, string query)
         {
@@ -56,7 +59,6 @@ namespace Examples.CAMLFilter.Tests
         [Fact]
         public void InactiveFiltersAndFiltersWithoutValueAreLeftOut()
         {
-            Filter inactive = new Filter("Title", "Text", Condition.Eq, "Pens", ValueSource.Constant, false, null, false, false, false, false, null);
             string html = Render(new CAMLFilter { Filters = new List<Filter> { inactive, StatusFrom("missing") } }, "status=Active");
             foreach (string title in new[] { "Pens", "Paper", "Ink", "Desk" }) Assert.Contains(title, html);
         }
@@ -64,7 +66,6 @@ namespace Examples.CAMLFilter.Tests
         [Fact]
         public void InfoAndDebugShowTheFiltersAndTheQueryEncoded()
         {
-            Filter inactive = new Filter("Title", "Text", Condition.Eq, "Pens", ValueSource.Constant, false, null, false, false, false, false, null);
             string html = Render(new CAMLFilter { Filters = new List<Filter> { StatusFrom("status"), inactive }, ShowInfo = true, ShowDebug = true }, "status=Active");
             Assert.Contains("&#39;Title&#39; Eq &lt;UNRESOLVED&gt; (Constant)<br/>", html);
             Assert.Contains("&#39;Status&#39; Eq &#39;Active&#39; (Request:status)<br/>", html);
