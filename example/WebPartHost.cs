@@ -48,7 +48,8 @@ namespace Examples.CAMLFilter.Example
 
         /// <summary>
         /// Does the editor zone's part: the part's editors, each set to edit it. Mono's WebPart does
-        /// not declare CreateEditorParts, so the part's own method is called by name.
+        /// not declare CreateEditorParts, so the part's own method is called by name. Its EditorPart
+        /// refuses to prerender without a zone, and reads nothing from it, so the part fills it.
         /// </summary>
         public static EditorPart[] OpenEditors(WebPart part)
         {
