@@ -766,6 +766,7 @@ function redrawFilter()
     {{
 
         // Прячем настройки значения в зависимости от типа фильтра
+        pValue.style.display = '';
         switch (ddlConditions.options[ddlConditions.selectedIndex].value)
         {{
 

@@ -232,7 +232,7 @@ namespace Examples.CAMLFilter
                     {
                         needsValidation = new PickerEntity();
                         needsValidation.Key = item.ID.ToString();
-                        needsValidation.DisplayText = item[this.LookupField.Id].ToString();
+                        needsValidation.DisplayText = Convert.ToString(item[this.LookupField.Id]);
                         needsValidation.IsResolved = true;
                         return needsValidation;
                     }

@@ -168,7 +168,7 @@ namespace Examples.CAMLFilter
                 // The Key__ column is typed int, so the ID string is converted on assignment;
                 // GetEntity relies on that when it casts the value back to int.
                 row[ListItemPickerQueryControl.KeyColumnName] = item.ID.ToString();
-                row[ListItemPickerQueryControl.ValueColumnName] = item[this.LookupField.Id].ToString();
+                row[ListItemPickerQueryControl.ValueColumnName] = Convert.ToString(item[this.LookupField.Id]);
                 resultTable.Rows.Add(row);
             }
             // Update the query control's Results property with our new data table
@@ -194,7 +194,7 @@ namespace Examples.CAMLFilter
             var item = this.ListItemPickerDialog.ListItemPicker.List.GetItemById((int)row[ListItemPickerQueryControl.KeyColumnName]);
             // The item is fetched again so the display text reflects the current field value, not
             // the cached row.
-            return new PickerEntity() { Key = item.ID.ToString(), DisplayText = item[this.LookupField.Id].ToString(), IsResolved = true };            
+            return new PickerEntity() { Key = item.ID.ToString(), DisplayText = Convert.ToString(item[this.LookupField.Id]), IsResolved = true };            
         }
 
         /// <summary>

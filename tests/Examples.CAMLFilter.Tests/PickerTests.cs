@@ -48,6 +48,9 @@ namespace Examples.CAMLFilter.Tests
             PickerEntity several = Typed(picker, "Acme");
             Assert.False(several.IsResolved);
             Assert.Null(several.Description);
+            // An item with no title still resolves by its ID.
+            DemoSite.Clients.AddItem();
+            Assert.True(Typed(picker, "4").IsResolved);
         }
 
         [Fact]
@@ -82,6 +85,12 @@ namespace Examples.CAMLFilter.Tests
             PickerEntity chosen = (PickerEntity)Assert.Single(dialog.EditorControl.Entities);
             Assert.Equal("2", chosen.Key);
             Assert.Equal("Acme East", chosen.DisplayText);
+            // An empty search lists every item, one with no title too, and that one can be chosen.
+            DemoSite.Clients.AddItem();
+            html = Host.Run(page(), query, Host.PostBack(html, text, "", button, "Search"));
+            Assert.Contains(">Globex</a>", html);
+            Host.Run(page(), query, Host.PostBack(html, text, "", "__EVENTTARGET", row, "__EVENTARGUMENT", "3"));
+            Assert.Equal("4", ((PickerEntity)Assert.Single(dialog.EditorControl.Entities)).Key);
         }
     }
 }
