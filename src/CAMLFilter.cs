@@ -55,7 +55,7 @@ namespace Examples.CAMLFilter
         {
             return new EditorPartCollection(new System.Collections.ArrayList { new FilterEditor
             {
-                Title = SPUtility.GetLocalizedString("$Resources:WPFilterEditorTitle", "Examples.CAMLFilter", (uint)locale),
+                Title = SPUtility.GetLocalizedString("$Resources:WPFilterEditorTitle", "Examples.CAMLFilter", locale),
                 ID = this.ID + "_FilterEditor"
             } });
         }
@@ -87,7 +87,7 @@ namespace Examples.CAMLFilter
             }
             catch (Exception ex)
             {
-                sb.Append(String.Format(SPUtility.GetLocalizedString("$Resources:ErrorPrompt", "Examples.CAMLFilter", (uint)locale), ex.Message) + "<br/>");
+                sb.Append(String.Format(SPUtility.GetLocalizedString("$Resources:ErrorPrompt", "Examples.CAMLFilter", locale), ex.Message) + "<br/>");
             }
             Controls.Add(new LiteralControl(sb.ToString()));
         }

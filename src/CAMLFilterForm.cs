@@ -123,7 +123,7 @@ namespace Examples.CAMLFilter
                     }
                 }
 
-                if (camlFilter == null) throw new Exception(SPUtility.GetLocalizedString("$Resources:ErrFormNotConnected", "Examples.CAMLFilter", (uint)locale));
+                if (camlFilter == null) throw new Exception(SPUtility.GetLocalizedString("$Resources:ErrFormNotConnected", "Examples.CAMLFilter", locale));
 
                 // When no list has been chosen on the provider, the form stays empty and shows no
                 // error.
@@ -195,7 +195,7 @@ namespace Examples.CAMLFilter
                                 // followed by the enum name, so renaming a Condition member also
                                 // needs the resource renamed.
                                 if (ShowConditions)
-                                    tcCond.Controls.Add(new LiteralControl(SPUtility.GetLocalizedString("$Resources:Condition" + controls[cellIndex].Filter.Condition.ToString(), "Examples.CAMLFilter", (uint)locale).ToLower())); 
+                                    tcCond.Controls.Add(new LiteralControl(SPUtility.GetLocalizedString("$Resources:Condition" + controls[cellIndex].Filter.Condition.ToString(), "Examples.CAMLFilter", locale).ToLower())); 
                                 tcInput.Controls.Add(controls[cellIndex].Input);
                             }
                             else
@@ -222,7 +222,7 @@ namespace Examples.CAMLFilter
 
                     LinkButton btnSearch = new LinkButton();
                     btnSearch.ID = "btnSearch";
-                    btnSearch.Text = SPUtility.GetLocalizedString("$Resources:WPFSearch", "Examples.CAMLFilter", (uint)locale);
+                    btnSearch.Text = SPUtility.GetLocalizedString("$Resources:WPFSearch", "Examples.CAMLFilter", locale);
                     btnSearch.Click += new EventHandler(btnSearch_Click);
                     panSearchFooter.Controls.Add(btnSearch);
                     
@@ -230,7 +230,7 @@ namespace Examples.CAMLFilter
                     
                     LinkButton btnClearAllFields = new LinkButton();
                     btnClearAllFields.ID = idClearAllFields;
-                    btnClearAllFields.Text = SPUtility.GetLocalizedString("$Resources:WPFClearAllFields", "Examples.CAMLFilter", (uint)locale);
+                    btnClearAllFields.Text = SPUtility.GetLocalizedString("$Resources:WPFClearAllFields", "Examples.CAMLFilter", locale);
                     // Both buttons share one handler, which tells them apart by sender ID;
                     // changing idClearAllFields or this ID on its own breaks clearing.
                     btnClearAllFields.Click += new EventHandler(btnSearch_Click);
@@ -252,7 +252,7 @@ namespace Examples.CAMLFilter
             catch (Exception ex)
             {
                 panRoot.Controls.Clear();
-                panRoot.Controls.Add(new LiteralControl(String.Format(SPUtility.GetLocalizedString("$Resources:ErrorPrompt", "Examples.CAMLFilter", (uint)locale), ex.Message) + "<br/>"));
+                panRoot.Controls.Add(new LiteralControl(String.Format(SPUtility.GetLocalizedString("$Resources:ErrorPrompt", "Examples.CAMLFilter", locale), ex.Message) + "<br/>"));
             }
         }
 
@@ -269,7 +269,7 @@ namespace Examples.CAMLFilter
         {
             return new EditorPartCollection(new System.Collections.ArrayList {  new FormEditor
             {
-                Title = SPUtility.GetLocalizedString("$Resources:WPFormEditorTitle", "Examples.CAMLFilter", (uint)locale),
+                Title = SPUtility.GetLocalizedString("$Resources:WPFormEditorTitle", "Examples.CAMLFilter", locale),
                 ID = this.ID + "_FormEditor"
             } });
         }

@@ -65,7 +65,7 @@ namespace Examples.CAMLFilter
             nVal.ValidationExpression = String.Format("^([\\d{0}\\.\\-\\+])*$", FieldControl.Filter.IsMulti ? Regex.Escape(FieldControl.Filter.Delimiter) : "");
             nVal.EnableClientScript = true;
             nVal.Display = ValidatorDisplay.Dynamic;
-            nVal.ErrorMessage = "<br/>" + SPUtility.GetLocalizedString("$Resources:WPFErrBadNumber", "Examples.CAMLFilter", (uint)FieldControl.Locale);
+            nVal.ErrorMessage = "<br/>" + SPUtility.GetLocalizedString("$Resources:WPFErrBadNumber", "Examples.CAMLFilter", FieldControl.Locale);
             cell.Controls.Add(nVal);
         }
         #endregion
@@ -79,7 +79,7 @@ namespace Examples.CAMLFilter
         protected CustomValidator cVal;
         protected override void addInputControls(TableCell cell)
         {
-            cell.Controls.Add(new LiteralControl(SPUtility.GetLocalizedString("$Resources:From", "Examples.CAMLFilter", (uint)FieldControl.Locale) + "&nbsp;"));
+            cell.Controls.Add(new LiteralControl(SPUtility.GetLocalizedString("$Resources:From", "Examples.CAMLFilter", FieldControl.Locale) + "&nbsp;"));
             sText = new TextBox()
             {
                 ID = String.Format("tbic{0}_s_{1}", FieldControl.Id, FieldControl.Filter.Value),
@@ -89,7 +89,7 @@ namespace Examples.CAMLFilter
             };
             cell.Controls.Add(sText);
 
-            cell.Controls.Add(new LiteralControl("&nbsp;" + SPUtility.GetLocalizedString("$Resources:Till", "Examples.CAMLFilter", (uint)FieldControl.Locale) + "&nbsp;"));
+            cell.Controls.Add(new LiteralControl("&nbsp;" + SPUtility.GetLocalizedString("$Resources:Till", "Examples.CAMLFilter", FieldControl.Locale) + "&nbsp;"));
             eText = new TextBox()
             {
                 ID = String.Format("tbic{0}_e_{1}", FieldControl.Id, FieldControl.Filter.Value),
@@ -107,7 +107,7 @@ namespace Examples.CAMLFilter
             cVal = new CustomValidator();
             cVal.EnableClientScript = true;
             cVal.ServerValidate += new ServerValidateEventHandler(ServerValidate);
-            cVal.ErrorMessage = "<br/>" + SPUtility.GetLocalizedString("$Resources:WPFErrNeedBothValues", "Examples.CAMLFilter", (uint)FieldControl.Locale);
+            cVal.ErrorMessage = "<br/>" + SPUtility.GetLocalizedString("$Resources:WPFErrNeedBothValues", "Examples.CAMLFilter", FieldControl.Locale);
             cVal.Display = ValidatorDisplay.Dynamic;
             cell.Controls.Add(cVal);
         }
@@ -173,7 +173,7 @@ namespace Examples.CAMLFilter
             {
                 if (String.IsNullOrEmpty(sText.Text) || String.IsNullOrEmpty(eText.Text))
                 {
-                    cVal.ErrorMessage = "<br/>" + SPUtility.GetLocalizedString("$Resources:WPFErrNeedBothValues", "Examples.CAMLFilter", (uint)FieldControl.Locale);
+                    cVal.ErrorMessage = "<br/>" + SPUtility.GetLocalizedString("$Resources:WPFErrNeedBothValues", "Examples.CAMLFilter", FieldControl.Locale);
                     args.IsValid = false;
                     return;
                 }
@@ -182,7 +182,7 @@ namespace Examples.CAMLFilter
             // errors; empty boxes match the pattern, so two empty boxes pass.
             if (!validNumber.IsMatch(sText.Text) || !validNumber.IsMatch(eText.Text))
             {
-                cVal.ErrorMessage = "<br/>" + SPUtility.GetLocalizedString("$Resources:WPFErrBadNumber", "Examples.CAMLFilter", (uint)FieldControl.Locale);
+                cVal.ErrorMessage = "<br/>" + SPUtility.GetLocalizedString("$Resources:WPFErrBadNumber", "Examples.CAMLFilter", FieldControl.Locale);
                 args.IsValid = false;
                 return;
             }
@@ -244,8 +244,8 @@ namespace Examples.CAMLFilter
         {
             base.addInputControls(cell);
             // The stored values are "1" and "0" whatever the localized display text says.
-            iList.Items.Add(new ListItem(SPUtility.GetLocalizedString("$Resources:Yes", "Examples.CAMLFilter", (uint)FieldControl.Locale), "1"));
-            iList.Items.Add(new ListItem(SPUtility.GetLocalizedString("$Resources:No", "Examples.CAMLFilter", (uint)FieldControl.Locale), "0"));
+            iList.Items.Add(new ListItem(SPUtility.GetLocalizedString("$Resources:Yes", "Examples.CAMLFilter", FieldControl.Locale), "1"));
+            iList.Items.Add(new ListItem(SPUtility.GetLocalizedString("$Resources:No", "Examples.CAMLFilter", FieldControl.Locale), "0"));
         }
     }
 
@@ -342,7 +342,7 @@ namespace Examples.CAMLFilter
 
             TableCell cell1 = new TableCell();
             row.Cells.Add(cell1);
-            cell1.Controls.Add(new LiteralControl(SPUtility.GetLocalizedString("$Resources:From", "Examples.CAMLFilter", (uint)FieldControl.Locale) + "&nbsp;"));
+            cell1.Controls.Add(new LiteralControl(SPUtility.GetLocalizedString("$Resources:From", "Examples.CAMLFilter", FieldControl.Locale) + "&nbsp;"));
 
             TableCell cell2 = new TableCell();
             row.Cells.Add(cell2);
@@ -358,7 +358,7 @@ namespace Examples.CAMLFilter
 
             TableCell cell3 = new TableCell();
             row.Cells.Add(cell3);
-            cell3.Controls.Add(new LiteralControl("&nbsp;" + SPUtility.GetLocalizedString("$Resources:Till", "Examples.CAMLFilter", (uint)FieldControl.Locale) + "&nbsp;"));
+            cell3.Controls.Add(new LiteralControl("&nbsp;" + SPUtility.GetLocalizedString("$Resources:Till", "Examples.CAMLFilter", FieldControl.Locale) + "&nbsp;"));
 
             eDate = new DateTimeControl()
             {
@@ -391,7 +391,7 @@ namespace Examples.CAMLFilter
             cVal.EnableClientScript = true;
             cVal.ServerValidate += new ServerValidateEventHandler(ServerValidate);
             // Unlike the text controls, this message has no leading line break.
-            cVal.ErrorMessage = SPUtility.GetLocalizedString("$Resources:WPFErrNeedBothValues", "Examples.CAMLFilter", (uint)FieldControl.Locale);
+            cVal.ErrorMessage = SPUtility.GetLocalizedString("$Resources:WPFErrNeedBothValues", "Examples.CAMLFilter", FieldControl.Locale);
             cVal.Display = ValidatorDisplay.Dynamic;
             cell.Controls.Add(cVal);
         }
@@ -523,7 +523,7 @@ namespace Examples.CAMLFilter
                 new Guid(((SPFieldLookup)FieldControl.Field).LookupList),
                 ((SPFieldLookup)FieldControl.Field).LookupField,
                 FieldControl.Filter.IsMulti,
-                (uint)FieldControl.Locale);
+                FieldControl.Locale);
             cell.Controls.Add(iLookup);
             // "containerCell" and "upLevelDiv" are child ids inside the picker; if FindControl
             // returns null these lines throw.
