@@ -325,7 +325,7 @@ namespace Examples.CAMLFilter
                 HttpContext.Current.Response.Clear();
 
                 hsb.Append("<html>");
-                hsb.AppendFormat("<body onload='document.forms[0].submit()'>", new object[0]);
+                hsb.Append("<body onload='document.forms[0].submit()'>");
                 hsb.AppendFormat("<form action='{0}' method='post'>", HttpContext.Current.Request.Url.AbsolutePath);
                 hsb.Append(String.Join("", tokens.ToArray()));
                 hsb.Append("</form>");

@@ -80,7 +80,7 @@ namespace Examples.CAMLFilter
         /// <summary>
         /// Gets the ListItemPickerDialog instance that the control belongs to.
         /// </summary>
-        new private ListItemPickerDialog ListItemPickerDialog
+        private ListItemPickerDialog ListItemPickerDialog
         {
             get
             {
