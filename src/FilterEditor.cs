@@ -772,7 +772,7 @@ function redrawFilter()
 
             case '" + (Int32)Condition.IsNull + @"':
             case '" + (Int32)Condition.IsNotNull + @"':
-                pValue.style.display = (ddlSources.options[ddlSources.selectedIndex].value == '1') ? 'none' : '';
+                pValue.style.display = (ddlSources.options[ddlSources.selectedIndex].value == '" + (Int32)ValueSource.Constant + @"') ? 'none' : '';
                 pAllowEmptyValue.style.display = 'none';
                 pIsMulti.style.display = 'none';
                 pUseLookupId.style.display = 'none';
@@ -930,7 +930,7 @@ function pageLoad(){{
                     lbFilters.ClientID, ddlFields.ClientID, ddlConditions.ClientID, ddlValueSources.ClientID,
                     pValue.ClientID, pUseLookupId.ClientID, pIncludeTimeValue.ClientID, pAllowEmptyValue.ClientID, pIsMulti.ClientID, pCAML.ClientID,
                     cbIsMulti.ClientID, tbDelimiter.ClientID, lVSHint.ClientID, lCondHint.ClientID,
-                    lChanged.ClientID, btnAddFilter.ClientID, JSEncodeValue(";"), JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEQSaveFilter", "Examples.CAMLFilter", locale)),
+                    lChanged.ClientID, btnAddFilter.ClientID, JSEncodeValue(Filter.DefaultDelimiter), JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEQSaveFilter", "Examples.CAMLFilter", locale)),
                     JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEQDeleteFilter", "Examples.CAMLFilter", locale)), JSEncodeValue(SPUtility.GetLocalizedString("$Resources:WPEQChangeFilter", "Examples.CAMLFilter", locale)),VSHints, CondHints));
                 }
                 #endregion

@@ -564,9 +564,9 @@ namespace Examples.CAMLFilter
                     // UseLookupId picks the stored key over the shown text for each entry.
                     vals.Add(FieldControl.Filter.UseLookupId ? entity.Key : entity.DisplayText);
                 }
-                // Falls back to ";" when no delimiter is set; a single-value filter may have none.
-                // No entries gives null, not an empty string.
-                if (vals.Count > 0) return String.Join(String.IsNullOrEmpty(FieldControl.Filter.Delimiter) ? ";" : FieldControl.Filter.Delimiter, vals.ToArray());
+                // Falls back to the default delimiter when none is set; a single-value filter may
+                // have none. No entries gives null, not an empty string.
+                if (vals.Count > 0) return String.Join(String.IsNullOrEmpty(FieldControl.Filter.Delimiter) ? Filter.DefaultDelimiter : FieldControl.Filter.Delimiter, vals.ToArray());
                 return null;
             }
             set
@@ -662,7 +662,7 @@ namespace Examples.CAMLFilter
                         vals.Add(entity.DisplayText);
                     }
                 }
-                if (vals.Count > 0) return String.Join(String.IsNullOrEmpty(FieldControl.Filter.Delimiter) ? ";" : FieldControl.Filter.Delimiter, vals.ToArray());
+                if (vals.Count > 0) return String.Join(String.IsNullOrEmpty(FieldControl.Filter.Delimiter) ? Filter.DefaultDelimiter : FieldControl.Filter.Delimiter, vals.ToArray());
                 return null;
             }
             set
