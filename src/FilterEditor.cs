@@ -1110,10 +1110,10 @@ function pageLoad(){{
                 {
                     loadFiltersFromViewState();
 
-                    Filter up = filters[idx + 1];
+                    Filter down = filters[idx + 1];
 
                     filters[idx + 1] = filters[idx];
-                    filters[idx] = up;
+                    filters[idx] = down;
 
                     saveFiltersToViewState();
 
