@@ -809,7 +809,6 @@ function redrawFilter()
                 break;
 
             default:
-                pValue.style.display = '';
                 pAllowEmptyValue.style.display = '';
                 pIsMulti.style.display = '';
                 pUseLookupId.style.display = '';
